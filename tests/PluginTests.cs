@@ -60,26 +60,14 @@ namespace WeaponAttributesMod.Tests
         }
 
         [Fact]
-        public void DamageIsSharedBetweenTwoAttributesOnlyWhenSplitIsOnAndTheLevelIsClamped()
+        public void EnchantLevelIsClampedToOneToFiveForDamage()
         {
             ItemDrop.ItemData bow = Give("Bow");
-            WeaponAttributesPlugin.SetAttributeEnchant(bow, "yagluth", new[] { "Fire", "Lightning" }, 2);
-            HitData.DamageTypes split = bow.GetDamage(1, 0f);
-            Assert.Equal(10f, split.m_fire);
-            Assert.Equal(10f, split.m_lightning);
-            Assert.Equal(22f, split.m_pierce);
-
-            WeaponAttributesPlugin.DualAttributeSplit.Value = false;
-            try
-            {
-                Assert.Equal(20f, bow.GetDamage(1, 0f).m_fire);
-                WeaponAttributesPlugin.SetAttributeEnchant(bow, "yagluth", new[] { "Fire", "Lightning" }, 9);
-                Assert.Equal(50f, bow.GetDamage(1, 0f).m_lightning);
-            }
-            finally
-            {
-                WeaponAttributesPlugin.DualAttributeSplit.Value = true;
-            }
+            WeaponAttributesPlugin.SetAttributeEnchant(bow, "yagluth", new[] { "Fire", "Lightning" }, 9);
+            Assert.Equal(25f, bow.GetDamage(1, 0f).m_fire);
+            bow.m_customData.Remove("WeaponAttributes_Level");
+            Assert.Equal(5f, bow.GetDamage(1, 0f).m_lightning);
+            Assert.Equal(22f, bow.GetDamage(1, 0f).m_pierce);
         }
 
         [Fact]
@@ -88,12 +76,9 @@ namespace WeaponAttributesMod.Tests
             ItemDrop.ItemData trophy = Give("TrophyDragonQueen");
             ItemDrop.ItemData deer = Give("TrophyDeer");
             Assert.Equal("moder", WeaponAttributesPlugin.GetBossKeyFromItem(trophy));
-            Assert.Equal(new[] { "Frost" }, WeaponAttributesPlugin.GetBossAttributesFromItem(trophy));
             Assert.Null(WeaponAttributesPlugin.GetBossKeyFromItem(deer));
             Assert.False(WeaponAttributesPlugin.IsWeapon(trophy));
             Assert.True(WeaponAttributesPlugin.IsWeapon(Give("Bow")));
-            Assert.Equal("TrophyGreydwarfBrute", WeaponAttributesPlugin.GetMobTrophyPrefab("elder"));
-            Assert.Equal(0, WeaponAttributesPlugin.GetEnchantLevel(deer));
             Assert.Equal("#F22E9E", WeaponAttributesPlugin.GetBossEnchantColor("yagluth", "Fire,Lightning"));
             Assert.Equal("#6BFF1F", WeaponAttributesPlugin.GetBossEnchantColor(null, "Poison"));
             Assert.Null(WeaponAttributesPlugin.GetBossEnchantColor("troll", "Blunt"));

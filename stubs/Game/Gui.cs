@@ -216,6 +216,7 @@ public class InventoryGui : MonoBehaviour
 
         int minLevel = System.Math.Max(1, recipe.m_minStationLevel);
         CraftingStation station = player.GetCurrentCraftingStation();
+        m_minStationLevelIcon.gameObject.SetActive(recipe.m_craftingStation != null);
         m_minStationLevelText.text = minLevel.ToString();
         m_minStationLevelText.color = station != null && station.GetLevel(true) >= minLevel ? m_minStationLevelBasecolor : Color.red;
 

@@ -70,7 +70,8 @@ namespace UnityEngine
             GameObject copy = CopyHierarchy(source, map);
             copy.name = source.name + "(Clone)";
             // References between objects of the copied hierarchy are pointed at their copies, as
-            // Unity does; references to anything outside it stay as they are.
+            // Unity does; references to anything outside it stay as they are. Other field values
+            // are copied as they are, so a list or plain class held by a component is shared.
             foreach (Object made in map.Values)
             {
                 if (made is Component c && !(c is Transform)) RemapFields(c, map);
@@ -304,22 +305,15 @@ namespace UnityEngine
 
         public Vector3 TransformPoint(Vector3 point)
         {
-            return position + rotation * LossyScale(point, false);
+            Vector3 local = localPosition + localRotation * Vector3.Scale(localScale, point);
+            return m_parent == null ? local : m_parent.TransformPoint(local);
         }
 
         public Vector3 InverseTransformPoint(Vector3 point)
         {
-            return LossyScale(Quaternion.Inverse(rotation) * (point - position), true);
-        }
-
-        private Vector3 LossyScale(Vector3 v, bool inverse)
-        {
-            for (Transform t = this; t != null; t = t.m_parent)
-            {
-                Vector3 s = t.localScale;
-                v = inverse ? new Vector3(v.x / s.x, v.y / s.y, v.z / s.z) : Vector3.Scale(v, s);
-            }
-            return v;
+            Vector3 local = m_parent == null ? point : m_parent.InverseTransformPoint(point);
+            Vector3 v = Quaternion.Inverse(localRotation) * (local - localPosition);
+            return new Vector3(v.x / localScale.x, v.y / localScale.y, v.z / localScale.z);
         }
 
         public void SetParent(Transform newParent, bool worldPositionStays)

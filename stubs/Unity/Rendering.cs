@@ -266,12 +266,6 @@ namespace UnityEngine
             set { m_materials = new Material[] { value }; m_ownCopies = false; }
         }
 
-        public Material[] sharedMaterials
-        {
-            get { return (Material[])m_materials.Clone(); }
-            set { m_materials = (Material[])value.Clone(); m_ownCopies = false; }
-        }
-
         public Material material
         {
             get { OwnCopies(); return sharedMaterial; }
