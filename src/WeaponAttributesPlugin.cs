@@ -83,20 +83,24 @@ namespace WeaponAttributesMod
             PrefabManager.OnVanillaPrefabsAvailable += CustomEnchantingTable.RegisterCustomTable;
         }
 
+        private static string GetCustomData(ItemDrop.ItemData item, string key)
+        {
+            return item != null && item.m_customData != null && item.m_customData.TryGetValue(key, out string value) ? value : null;
+        }
+
         public static string GetAttributeEnchantString(ItemDrop.ItemData item)
         {
-            return item != null && item.m_customData != null && item.m_customData.TryGetValue(ENCHANT_KEY, out string value) ? value : null;
+            return GetCustomData(item, ENCHANT_KEY);
         }
 
         public static string GetEnchantBossKey(ItemDrop.ItemData item)
         {
-            return item != null && item.m_customData != null && item.m_customData.TryGetValue(BOSS_KEY, out string value) ? value : null;
+            return GetCustomData(item, BOSS_KEY);
         }
 
         public static int GetEnchantLevel(ItemDrop.ItemData item)
         {
-            if (item == null || item.m_customData == null || !item.m_customData.TryGetValue(LEVEL_KEY, out string value)) return 0;
-            return int.TryParse(value, out int level) ? level : 0;
+            return int.TryParse(GetCustomData(item, LEVEL_KEY), out int level) ? level : 0;
         }
 
         public static void SetAttributeEnchant(ItemDrop.ItemData item, string bossKey, string[] attributes, int level)
@@ -188,16 +192,21 @@ namespace WeaponAttributesMod
             return null;
         }
 
+        private static bool IsOfPrefab(ItemDrop.ItemData item, string prefab)
+        {
+            return item.m_dropPrefab != null && item.m_dropPrefab.name == prefab;
+        }
+
         public static ItemDrop.ItemData FindInventoryItem(Inventory inventory, string prefab)
         {
             if (inventory == null || string.IsNullOrEmpty(prefab)) return null;
-            return inventory.GetAllItems().FirstOrDefault(item => item.m_dropPrefab != null && item.m_dropPrefab.name == prefab);
+            return inventory.GetAllItems().FirstOrDefault(item => IsOfPrefab(item, prefab));
         }
 
         public static int CountInventoryItem(Inventory inventory, string prefab)
         {
             if (inventory == null || string.IsNullOrEmpty(prefab)) return 0;
-            return inventory.GetAllItems().Where(item => item.m_dropPrefab != null && item.m_dropPrefab.name == prefab).Sum(item => item.m_stack);
+            return inventory.GetAllItems().Where(item => IsOfPrefab(item, prefab)).Sum(item => item.m_stack);
         }
 
         /// <summary>
@@ -210,7 +219,7 @@ namespace WeaponAttributesMod
             foreach (ItemDrop.ItemData item in inventory.GetAllItems().ToList())
             {
                 if (removed >= count) break;
-                if (item.m_dropPrefab == null || item.m_dropPrefab.name != prefab) continue;
+                if (!IsOfPrefab(item, prefab)) continue;
                 int take = Math.Min(item.m_stack, count - removed);
                 inventory.RemoveItem(item, take);
                 removed += take;
