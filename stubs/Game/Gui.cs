@@ -78,18 +78,16 @@ public class InventoryGui : MonoBehaviour
 {
     public class RecipeDataPair
     {
-        public RecipeDataPair(Recipe recipe, ItemDrop.ItemData itemData, GameObject interfaceElement, bool canCraft)
+        public RecipeDataPair(Recipe recipe, ItemDrop.ItemData itemData, GameObject interfaceElement)
         {
             Recipe = recipe;
             ItemData = itemData;
             InterfaceElement = interfaceElement;
-            CanCraft = canCraft;
         }
 
         public Recipe Recipe { get; }
         public ItemDrop.ItemData ItemData { get; }
         public GameObject InterfaceElement { get; }
-        public bool CanCraft { get; }
     }
 
     public static InventoryGui instance;
@@ -189,7 +187,7 @@ public class InventoryGui : MonoBehaviour
         TMP_Text name = AddWidget<TMP_Text>(element.transform, "name");
         name.text = Localization.instance.Localize(recipe.m_item.m_itemData.m_shared.m_name);
         name.color = canCraft ? Color.white : new Color(0.5f, 0.5f, 0.5f, 1f);
-        m_availableRecipes.Add(new RecipeDataPair(recipe, item, element, canCraft));
+        m_availableRecipes.Add(new RecipeDataPair(recipe, item, element));
     }
 
     // Advances a running craft, then fills the recipe panel for the chosen row.
