@@ -63,5 +63,14 @@ namespace WeaponAttributesMod
                 transform.Rotate(0f, 38f * dt, 0f, Space.Self);
             }
         }
+
+        void OnDestroy()
+        {
+            // mr.material made this object's own copy, which Unity does not free with the object.
+            if (m_instMat != null)
+            {
+                Destroy(m_instMat);
+            }
+        }
     }
 }

@@ -47,5 +47,14 @@ namespace WeaponAttributesMod
                 m_instMat.mainTextureOffset = offset;
             }
         }
+
+        void OnDestroy()
+        {
+            // mr.material made this object's own copy, which Unity does not free with the object.
+            if (m_instMat != null)
+            {
+                Destroy(m_instMat);
+            }
+        }
     }
 }

@@ -46,5 +46,14 @@ namespace WeaponAttributesMod
                 m_instMat.mainTextureOffset = new Vector2((Time.time * 0.04f) % 1f, (Time.time * 0.06f) % 1f);
             }
         }
+
+        void OnDestroy()
+        {
+            // mr.material made this object's own copy, which Unity does not free with the object.
+            if (m_instMat != null)
+            {
+                Destroy(m_instMat);
+            }
+        }
     }
 }

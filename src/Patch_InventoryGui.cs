@@ -282,9 +282,13 @@ namespace WeaponAttributesMod
                     {
                         if (canCraft)
                         {
-                            cbtn.m_text = "";
-                            // Clears any tooltip still shown from an earlier failing state.
-                            UITooltip.HideTooltip();
+                            // Clears, once, any tooltip still shown from an earlier failing state,
+                            // so other tooltips can show while the recipe stays selected.
+                            if (!string.IsNullOrEmpty(cbtn.m_text))
+                            {
+                                cbtn.m_text = "";
+                                UITooltip.HideTooltip();
+                            }
                         }
                         else if (!stationLevelEnough)
                         {

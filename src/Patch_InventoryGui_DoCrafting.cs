@@ -192,11 +192,13 @@ namespace WeaponAttributesMod
         /// <summary>
         /// Fallback for when the AddItem postfix did not consume the pending enchant. It goes to
         /// the first inventory item with the recipe's prefab and no enchant, or to any item with no
-        /// enchant if the prefab is unknown. Only one item is changed.
+        /// enchant if the prefab is unknown. Only one item is changed, and none while the upgraded
+        /// item is still carried: then the game made no new item and the enchant stays on it.
         /// </summary>
         public static void Postfix(InventoryGui __instance, Player player)
         {
-            if (!string.IsNullOrEmpty(WeaponAttributesPlugin.m_upgradingEnchant) && player != null)
+            ItemDrop.ItemData upgradeItem = m_craftUpgradeItemField != null ? (ItemDrop.ItemData)m_craftUpgradeItemField.GetValue(__instance) : null;
+            if (!string.IsNullOrEmpty(WeaponAttributesPlugin.m_upgradingEnchant) && player != null && !player.GetInventory().GetAllItems().Contains(upgradeItem))
             {
                 Recipe recipe = m_craftRecipeField != null ? (Recipe)m_craftRecipeField.GetValue(__instance) : null;
                 string recipePrefab = (recipe != null && recipe.m_item != null && recipe.m_item.m_itemData != null && recipe.m_item.m_itemData.m_dropPrefab != null) ? recipe.m_item.m_itemData.m_dropPrefab.name : null;

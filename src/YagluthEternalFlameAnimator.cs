@@ -133,5 +133,19 @@ namespace WeaponAttributesMod
                 }
             }
         }
+
+        void OnDestroy()
+        {
+            // mr.material and mf.mesh made this object's own copies, which Unity does not free with
+            // the object.
+            if (m_instMat != null)
+            {
+                Destroy(m_instMat);
+            }
+            if (m_instMesh != null)
+            {
+                Destroy(m_instMesh);
+            }
+        }
     }
 }
