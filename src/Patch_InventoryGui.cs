@@ -317,18 +317,18 @@ namespace WeaponAttributesMod
             {
                 if (__result.m_customData == null)
                 {
-                    __result.m_customData = new System.Collections.Generic.Dictionary<string, string>();
+                    __result.m_customData = new Dictionary<string, string>();
                 }
                 // Boss and level are optional. Level is only pending when the source weapon had a
                 // level above 0.
-                __result.m_customData["WeaponAttributes_Enchant"] = WeaponAttributesPlugin.m_upgradingEnchant;
+                __result.m_customData[WeaponAttributesPlugin.ENCHANT_KEY] = WeaponAttributesPlugin.m_upgradingEnchant;
                 if (!string.IsNullOrEmpty(WeaponAttributesPlugin.m_upgradingBoss))
                 {
-                    __result.m_customData["WeaponAttributes_Boss"] = WeaponAttributesPlugin.m_upgradingBoss;
+                    __result.m_customData[WeaponAttributesPlugin.BOSS_KEY] = WeaponAttributesPlugin.m_upgradingBoss;
                 }
                 if (!string.IsNullOrEmpty(WeaponAttributesPlugin.m_upgradingLevel))
                 {
-                    __result.m_customData["WeaponAttributes_Level"] = WeaponAttributesPlugin.m_upgradingLevel;
+                    __result.m_customData[WeaponAttributesPlugin.LEVEL_KEY] = WeaponAttributesPlugin.m_upgradingLevel;
                 }
 
                 // Cleared right away so only one new item receives the enchant. The DoCrafting

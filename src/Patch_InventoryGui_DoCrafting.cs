@@ -216,16 +216,16 @@ namespace WeaponAttributesMod
                             {
                                 if (item.m_customData == null)
                                 {
-                                    item.m_customData = new System.Collections.Generic.Dictionary<string, string>();
+                                    item.m_customData = new Dictionary<string, string>();
                                 }
-                                item.m_customData["WeaponAttributes_Enchant"] = WeaponAttributesPlugin.m_upgradingEnchant;
+                                item.m_customData[WeaponAttributesPlugin.ENCHANT_KEY] = WeaponAttributesPlugin.m_upgradingEnchant;
                                 if (!string.IsNullOrEmpty(WeaponAttributesPlugin.m_upgradingBoss))
                                 {
-                                    item.m_customData["WeaponAttributes_Boss"] = WeaponAttributesPlugin.m_upgradingBoss;
+                                    item.m_customData[WeaponAttributesPlugin.BOSS_KEY] = WeaponAttributesPlugin.m_upgradingBoss;
                                 }
                                 if (!string.IsNullOrEmpty(WeaponAttributesPlugin.m_upgradingLevel))
                                 {
-                                    item.m_customData["WeaponAttributes_Level"] = WeaponAttributesPlugin.m_upgradingLevel;
+                                    item.m_customData[WeaponAttributesPlugin.LEVEL_KEY] = WeaponAttributesPlugin.m_upgradingLevel;
                                 }
                                 break;
                             }

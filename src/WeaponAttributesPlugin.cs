@@ -20,9 +20,9 @@ namespace WeaponAttributesMod
         public const string PluginGuid = "weaponattributes.mod";
 
         // The keys under which an item's enchant is kept in its custom data.
-        private const string ENCHANT_KEY = "WeaponAttributes_Enchant";
-        private const string BOSS_KEY = "WeaponAttributes_Boss";
-        private const string LEVEL_KEY = "WeaponAttributes_Level";
+        public const string ENCHANT_KEY = "WeaponAttributes_Enchant";
+        public const string BOSS_KEY = "WeaponAttributes_Boss";
+        public const string LEVEL_KEY = "WeaponAttributes_Level";
 
         public static ConfigEntry<float> BaseAttributeDamage;
         public static ConfigEntry<bool> DualAttributeSplit;
