@@ -277,26 +277,26 @@ namespace WeaponAttributesMod
                         }
                     }
 
-                    UITooltip cbtn = __instance.m_craftButton.GetComponent<UITooltip>();
-                    if (cbtn != null)
+                    UITooltip craftTooltip = __instance.m_craftButton.GetComponent<UITooltip>();
+                    if (craftTooltip != null)
                     {
                         if (canCraft)
                         {
                             // Clears, once, any tooltip still shown from an earlier failing state,
                             // so other tooltips can show while the recipe stays selected.
-                            if (!string.IsNullOrEmpty(cbtn.m_text))
+                            if (!string.IsNullOrEmpty(craftTooltip.m_text))
                             {
-                                cbtn.m_text = "";
+                                craftTooltip.m_text = "";
                                 UITooltip.HideTooltip();
                             }
                         }
                         else if (!stationLevelEnough)
                         {
-                            cbtn.m_text = Localization.instance.Localize("$msg_toofewstationlevel");
+                            craftTooltip.m_text = Localization.instance.Localize("$msg_toofewstationlevel");
                         }
                         else
                         {
-                            cbtn.m_text = Localization.instance.Localize("$msg_missingrequirement");
+                            craftTooltip.m_text = Localization.instance.Localize("$msg_missingrequirement");
                         }
                     }
                 }

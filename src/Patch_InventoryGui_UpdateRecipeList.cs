@@ -158,7 +158,7 @@ namespace WeaponAttributesMod
             }
             if (m_addRecipeToListMethod == null) return;
 
-            bool currentTabVal = __instance.InCraftTab();
+            bool isCraftTab = __instance.InCraftTab();
             bool isUpgradeTab = __instance.InUpradeTab();
 
             List<ItemDrop.ItemData> allItems = player.GetInventory().GetAllItems();
@@ -205,7 +205,7 @@ namespace WeaponAttributesMod
                 }
             }
 
-            if (currentTabVal)
+            if (isCraftTab)
             {
                 if (sampleBosses.Count > 0)
                 {

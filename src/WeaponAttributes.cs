@@ -71,13 +71,13 @@ namespace WeaponAttributesMod
             // optional.
             if (__instance == null || m_elementsField == null || m_qualityField == null) return;
 
-            Inventory grid = __instance.GetInventory();
-            if (grid == null) return;
+            Inventory inventory = __instance.GetInventory();
+            if (inventory == null) return;
 
             IList elements = m_elementsField.GetValue(__instance) as IList;
             if (elements == null) return;
 
-            int gridWidth = grid.GetWidth();
+            int gridWidth = inventory.GetWidth();
             if (gridWidth <= 0) return;
 
             for (int i = 0; i < elements.Count; i++)
@@ -106,7 +106,7 @@ namespace WeaponAttributesMod
                 // example, width 8 and index 10 give cell (2,1).
                 int x = i % gridWidth;
                 int y = i / gridWidth;
-                ItemDrop.ItemData item = grid.GetItemAt(x, y);
+                ItemDrop.ItemData item = inventory.GetItemAt(x, y);
 
                 if (item != null && WeaponAttributesPlugin.IsWeapon(item))
                 {
