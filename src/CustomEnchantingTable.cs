@@ -160,9 +160,6 @@ namespace WeaponAttributesMod
             string description1 = "An ancient magical root bound in bronze runic rings, infused with the energy of the Black Forest. Increases Enchanting Table level (+1).";
             string meshRes1 = "Ext1_ElderMesh.bin.gz";
             string iconRes1 = "Ext1_ElderIcon.png";
-            CraftingStation target1 = targetStation;
-            Shader shader1 = baseShader;
-            int layer1 = pieceLayer;
             Color lightCol1 = new Color(0.18f, 0.95f, 0.52f, 1f);
             Vector3 localPos1 = new Vector3(0f, 1.05f, 0f);
             Vector3 colliderSize1 = new Vector3(0.95f, 1.35f, 0.95f);
@@ -175,7 +172,7 @@ namespace WeaponAttributesMod
             };
             // Each extension registers inside its own try/catch, so one failure does not stop the
             // others.
-            RegisterSingleExtension(prefabName1, displayName1, description1, meshRes1, iconRes1, target1, shader1, layer1, lightCol1, localPos1, colliderSize1, reqs1);
+            RegisterSingleExtension(prefabName1, displayName1, description1, meshRes1, iconRes1, targetStation, baseShader, pieceLayer, lightCol1, localPos1, colliderSize1, reqs1);
 
             // 2. Bonemass extension
             string prefabName2 = "piece_enchant_ext_bonemass";
@@ -183,9 +180,6 @@ namespace WeaponAttributesMod
             string description2 = "A dark forged iron cauldron adorned with skulls and boiling toxic swamp ooze. Increases Enchanting Table level (+1).";
             string meshRes2 = "Ext2_BonemassMesh.bin.gz";
             string iconRes2 = "Ext2_BonemassIcon.png";
-            CraftingStation target2 = targetStation;
-            Shader shader2 = baseShader;
-            int layer2 = pieceLayer;
             Color lightCol2 = new Color(0.42f, 1f, 0.12f, 1f);
             Vector3 localPos2 = new Vector3(0f, 0.95f, 0f);
             Vector3 colliderSize2 = new Vector3(1.05f, 1.15f, 1.05f);
@@ -196,7 +190,7 @@ namespace WeaponAttributesMod
                 new RequirementConfig("Ooze", 10, 0, true),
                 new RequirementConfig("BoneFragments", 10, 0, true)
             };
-            RegisterSingleExtension(prefabName2, displayName2, description2, meshRes2, iconRes2, target2, shader2, layer2, lightCol2, localPos2, colliderSize2, reqs2);
+            RegisterSingleExtension(prefabName2, displayName2, description2, meshRes2, iconRes2, targetStation, baseShader, pieceLayer, lightCol2, localPos2, colliderSize2, reqs2);
 
             // 3. Moder extension
             string prefabName3 = "piece_enchant_ext_moder";
@@ -204,9 +198,6 @@ namespace WeaponAttributesMod
             string description3 = "A silver pedestal with dragon wings and a cluster of glowing frost crystals. Increases Enchanting Table level (+1).";
             string meshRes3 = "Ext3_ModerMesh.bin.gz";
             string iconRes3 = "Ext3_ModerIcon.png";
-            CraftingStation target3 = targetStation;
-            Shader shader3 = baseShader;
-            int layer3 = pieceLayer;
             Color lightCol3 = new Color(0.22f, 0.85f, 1f, 1f);
             Vector3 localPos3 = new Vector3(0f, 0.95f, 0f);
             Vector3 colliderSize3 = new Vector3(1.05f, 1.25f, 1.05f);
@@ -217,7 +208,7 @@ namespace WeaponAttributesMod
                 new RequirementConfig("FreezeGland", 4, 0, true),
                 new RequirementConfig("Obsidian", 10, 0, true)
             };
-            RegisterSingleExtension(prefabName3, displayName3, description3, meshRes3, iconRes3, target3, shader3, layer3, lightCol3, localPos3, colliderSize3, reqs3);
+            RegisterSingleExtension(prefabName3, displayName3, description3, meshRes3, iconRes3, targetStation, baseShader, pieceLayer, lightCol3, localPos3, colliderSize3, reqs3);
 
             // 4. Yagluth extension
             string prefabName4 = "piece_enchant_ext_yagluth";
@@ -225,9 +216,6 @@ namespace WeaponAttributesMod
             string description4 = "A ritual platform of black metal and gold burning with the undying arcane flame of the Goblin King. Increases Enchanting Table level (+1).";
             string meshRes4 = "Ext4_YagluthMesh.bin.gz";
             string iconRes4 = "Ext4_YagluthIcon.png";
-            CraftingStation target4 = targetStation;
-            Shader shader4 = baseShader;
-            int layer4 = pieceLayer;
             Color lightCol4 = new Color(0.95f, 0.18f, 0.62f, 1f);
             Vector3 localPos4 = new Vector3(0f, 0.95f, 0f);
             Vector3 colliderSize4 = new Vector3(1.15f, 1.15f, 1.15f);
@@ -238,7 +226,7 @@ namespace WeaponAttributesMod
                 new RequirementConfig("Tar", 10, 0, true),
                 new RequirementConfig("SurtlingCore", 5, 0, true)
             };
-            RegisterSingleExtension(prefabName4, displayName4, description4, meshRes4, iconRes4, target4, shader4, layer4, lightCol4, localPos4, colliderSize4, reqs4);
+            RegisterSingleExtension(prefabName4, displayName4, description4, meshRes4, iconRes4, targetStation, baseShader, pieceLayer, lightCol4, localPos4, colliderSize4, reqs4);
         }
 
         /// <summary>
@@ -1109,7 +1097,7 @@ namespace WeaponAttributesMod
                                             // Indices are read as UInt16, so one part can address
                                             // at most 65536 vertices. The index count holds three
                                             // entries per triangle.
-                                            tris[i] = (int)reader.ReadUInt16();
+                                            tris[i] = reader.ReadUInt16();
                                         }
 
                                         GameObject meshChild = new GameObject("Part_" + name);
