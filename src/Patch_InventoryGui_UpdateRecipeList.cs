@@ -13,7 +13,7 @@ namespace WeaponAttributesMod
     public static class Patch_InventoryGui_UpdateRecipeList
     {
         // Кеш для хранения динамически создаваемых рецептов зачарования.
-        // Ключ: Имя предмета оружия + Динамическое имя рецепта (например, "RecipeShot__bear__lvl2")
+        // Ключ: Имя предмета оружия + Динамическое имя рецепта (например, "SwordBronze__eikthyr__lvl2")
         public static Dictionary<string, Recipe> m_weaponEnchantRecipes = new Dictionary<string, Recipe>();
 
         /// <summary>
@@ -35,10 +35,10 @@ namespace WeaponAttributesMod
             if (recipe == null || string.IsNullOrEmpty(recipe.name) || !recipe.name.StartsWith(RECIPE_PREFIX))
                 return 1;
 
-            // Ищем "__lvl" (например, Recipe_Enchant_RecipeShot__bear__lvl2)
+            // Ищем "__lvl" (например, Recipe_Enchant_SwordBronze__eikthyr__lvl2)
             int lvlIndex = recipe.name.LastIndexOf("__lvl");
-            // Needs at least one character after "__lvl". "Recipe_Enchant_Axe__bear__lvl3" gives
-            // 3; a missing or non-numeric suffix gives 1.
+            // Needs at least one character after "__lvl". "Recipe_Enchant_SwordBronze__eikthyr__lvl3"
+            // gives 3; a missing or non-numeric suffix gives 1.
             if (lvlIndex >= 0 && lvlIndex + 5 < recipe.name.Length)
             {
                 if (int.TryParse(recipe.name.Substring(lvlIndex + 5), out int lvl))
@@ -67,7 +67,8 @@ namespace WeaponAttributesMod
                 return normalizedKey;
             }
 
-            // Support direct trophy/boss-prefab based recipes (e.g. Trophy Hordvaldr stage II+).
+            // Upgrade recipes (stage II+) already name the boss key (e.g.
+            // Recipe_Enchant_SwordBronze__eikthyr__lvl2).
             return bossRecipeKeyOrPrefab.ToLower();
         }
 
@@ -82,13 +83,14 @@ namespace WeaponAttributesMod
 
             string bossRecipeKeyOrPrefab = parts[1];
 
-            // Legacy boss-key based Stage I recipes (e.g. Recipe_Enchant_RecipeShot__bear__lvl1)
+            // Stage I recipes name the boss trophy prefab (e.g.
+            // Recipe_Enchant_SwordBronze__TrophyEikthyr__lvl1).
             if (WeaponAttributesPlugin.BossEnchantMap.ContainsKey(bossRecipeKeyOrPrefab))
             {
                 return bossRecipeKeyOrPrefab;
             }
 
-            // Backward compatibility: old recipes used trophy prefab as the Stage I item in the requirement.
+            // Upgrade recipes name the boss key, so its trophy prefab is looked up.
             if (WeaponAttributesPlugin.BossKeyToTrophyPrefab.TryGetValue(bossRecipeKeyOrPrefab, out string inferredBossPrefab))
             {
                 return inferredBossPrefab;
@@ -102,7 +104,7 @@ namespace WeaponAttributesMod
             if (weapon is null || weapon.m_dropPrefab == null || string.IsNullOrEmpty(bossKey)) return null;
 
             string weaponPrefabName = weapon.m_dropPrefab.name;
-            // Для Stage I используем bossPrefab, для stages II-IV - bossKey
+            // Для Stage I используем bossPrefab, для stages II-V - bossKey
             string bossRequirement = (targetLevel <= 1 && !string.IsNullOrEmpty(bossPrefab)) ? bossPrefab : bossKey;
             string recipeKey = $"{weaponPrefabName}__{bossRequirement}__lvl{targetLevel}";
 

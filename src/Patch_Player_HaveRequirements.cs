@@ -10,13 +10,13 @@ namespace WeaponAttributesMod
         // Для наших рецептов префикс сработает ВМЕСТО оригинального метода HaveRequirements в Player.cs
         public static bool Prefix(Recipe recipe, bool discover, int qualityLevel, int amount, ref bool __result)
         {
-            // 1. Если рецепт не из нашего мода - пропускаем оригинальный метод
+            // Если рецепт не из нашего мода - пропускаем оригинальный метод
             if (!Patch_InventoryGui_UpdateRecipeList.IsOurRecipe(recipe))
             {
                 return true; // true = вызывать оригинальный метод
             }
 
-            // 2. Если это наш рецепт, смотрим на своего игрока
+            // Если это наш рецепт, смотрим на своего игрока
             Player player = Player.m_localPlayer;
             // For enchant recipes discover, qualityLevel and amount are ignored; everything is
             // read from the recipe name and the local player.
@@ -35,7 +35,7 @@ namespace WeaponAttributesMod
                 return false;
             }
 
-            // 2.1 --- ПРОВЕРКА УРОВНЯ НАКОВАЛЬНИ ---
+            // Проверка уровня наковальни
             CraftingStation station = player.GetCurrentCraftingStation();
             // No station counts as level 0, so any target level of 1 or more fails.
             int currentStationLevel = station != null ? station.GetLevel(true) : 0;
@@ -52,8 +52,8 @@ namespace WeaponAttributesMod
             // plus one trophy. This only reports availability and removes nothing.
             if (targetLevel <= 1)
             {
-                // 2.2 --- ЭТАП I (ПЕРВОЕ ЗАЧАРОВАНИЕ) ---
-                // Стоимость: Определенное ОРУЖИЕ босса + Первый трофей/трофей Frosthithrun
+                // Этап I (первое зачарование)
+                // Стоимость: трофей босса + трофей моба этого босса
                 string bossPrefab = Patch_InventoryGui_UpdateRecipeList.GetBossPrefabFromRecipe(recipe);
                 // A boss prefab that can't be resolved from the name fails the check outright.
                 if (string.IsNullOrEmpty(bossPrefab) || WeaponAttributesPlugin.CountInventoryItem(inventory, bossPrefab) < 1)
@@ -65,7 +65,7 @@ namespace WeaponAttributesMod
                 string trophyPrefab = WeaponAttributesPlugin.GetMobTrophyPrefab(bossKey);
                 int trophyCount = WeaponAttributesPlugin.CountInventoryItem(inventory, trophyPrefab);
 
-                // Поддержка Trophy Hordvaldr как замены Trophy Frosthithrun
+                // Поддержка TrophyFrostTroll как замены TrophyGreydwarfBrute
                 if (string.Equals(bossKey, "elder", System.StringComparison.OrdinalIgnoreCase))
                 {
                     // Both trophy kinds are summed, e.g. 1 + 1 = 2 meets a requirement of 2.
@@ -77,14 +77,14 @@ namespace WeaponAttributesMod
             }
             else
             {
-                // 2.3 --- ЭТАПЫ II-IV ---
+                // Этапы II-V
                 // Стоимость: Только трофеи убитых боссов
                 int requiredTrophyCount = WeaponAttributesPlugin.GetMobTrophyCountForLevel(targetLevel);
                 string trophyPrefab = WeaponAttributesPlugin.GetMobTrophyPrefab(bossKey);
                 
                 int trophyCount = WeaponAttributesPlugin.CountInventoryItem(inventory, trophyPrefab);
                 
-                // Поддержка Trophy Hordvaldr как замены Trophy Frosthithrun
+                // Поддержка TrophyFrostTroll как замены TrophyGreydwarfBrute
                 if (string.Equals(bossKey, "elder", System.StringComparison.OrdinalIgnoreCase))
                 {
                     trophyCount += WeaponAttributesPlugin.CountInventoryItem(inventory, "TrophyFrostTroll");
