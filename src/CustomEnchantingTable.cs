@@ -4,14 +4,9 @@ using System.IO.Compression;
 using System.Text;
 using System.Reflection;
 using UnityEngine;
-using UnityEngine.UI;
-using BepInEx;
-using BepInEx.Configuration;
-using HarmonyLib;
 using Jotunn.Entities;
 using Jotunn.Managers;
 using Jotunn.Configs;
-using Jotunn.Utils;
 
 namespace WeaponAttributesMod
 {

@@ -1,13 +1,8 @@
-using BepInEx;
-using BepInEx.Configuration;
 using HarmonyLib;
-using Jotunn.Utils;
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Reflection;
 using UnityEngine;
-using UnityEngine.UI;
 
 namespace WeaponAttributesMod
 {

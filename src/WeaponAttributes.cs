@@ -1,14 +1,8 @@
-using BepInEx;
-using BepInEx.Configuration;
-using Jotunn.Configs;
-using Jotunn.Utils;
 using HarmonyLib;
 using UnityEngine;
 using System;
 using System.Text;
 using System.Collections;
-using System.Collections.Generic;
-using System.Linq;
 using TMPro;
 
 namespace WeaponAttributesMod
