@@ -165,8 +165,7 @@ namespace WeaponAttributesMod
                         // 10 at Lv.3 gives 30: two attributes get 15 each when split, or 30 each
                         // when not. Values are shown without decimals.
                         int clampedLevel = Mathf.Clamp(targetLevel, 1, 5);
-                        float totalValBonus = WeaponAttributesPlugin.BaseAttributeDamage.Value * clampedLevel;
-                        float valPerAttr = WeaponAttributesPlugin.DualAttributeSplit.Value ? (totalValBonus / attributes.Length) : totalValBonus;
+                        float valPerAttr = WeaponAttributesPlugin.GetAttributeDamage(clampedLevel, attributes.Length);
 
                         System.Text.StringBuilder sb = new System.Text.StringBuilder();
                         sb.Append(string.Format("\n<color=yellow>Enchant stats (Level {0}/5):</color>", clampedLevel));

@@ -1,6 +1,5 @@
 using HarmonyLib;
 using UnityEngine;
-using System;
 using System.Text;
 using System.Collections;
 using TMPro;
@@ -25,17 +24,13 @@ namespace WeaponAttributesMod
         {
             if (item == null) return;
 
-            string attrStr = WeaponAttributesPlugin.GetAttributeEnchantString(item);
-            if (string.IsNullOrEmpty(attrStr)) return;
-
-            string[] attributes = attrStr.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
+            string[] attributes = WeaponAttributesPlugin.GetEnchantAttributes(item);
             if (attributes.Length == 0) return;
 
             int enchantLevel = WeaponAttributesPlugin.GetEnchantLevel(item);
             // The level is clamped to 1..5 for damage only; the header shows the raw level. For
             // example, base 10 at level 3 gives 30, or 15 per element when split across two.
-            float totalAttrDmg = WeaponAttributesPlugin.BaseAttributeDamage.Value * Mathf.Clamp(enchantLevel, 1, 5);
-            float perAttrDmg = WeaponAttributesPlugin.DualAttributeSplit.Value ? totalAttrDmg / attributes.Length : totalAttrDmg;
+            float perAttrDmg = WeaponAttributesPlugin.GetAttributeDamage(enchantLevel, attributes.Length);
 
             StringBuilder sb = new StringBuilder();
             sb.Append(string.Format("\n<color=#A020F0>◆ Enchantment (Lv.{0}/5):</color>", enchantLevel));

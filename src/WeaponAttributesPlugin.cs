@@ -115,20 +115,34 @@ namespace WeaponAttributesMod
         }
 
         /// <summary>
-        /// Adds the same value that the tooltip shows to each attribute's damage type: base times
-        /// the level (clamped to 1..5), divided between the attributes when DualAttributeSplit is
-        /// on.
+        /// The attributes of an item's enchant; empty when it has none.
+        /// </summary>
+        public static string[] GetEnchantAttributes(ItemDrop.ItemData item)
+        {
+            string attrStr = GetAttributeEnchantString(item);
+            return string.IsNullOrEmpty(attrStr) ? new string[0] : attrStr.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
+        }
+
+        /// <summary>
+        /// Damage each attribute adds: base times the level (clamped to 1..5), divided between the
+        /// attributes when DualAttributeSplit is on. The damage, the tooltip and the recipe panel
+        /// all use it, so they show what a hit deals.
+        /// </summary>
+        public static float GetAttributeDamage(int level, int attributeCount)
+        {
+            float totalAttrDmg = BaseAttributeDamage.Value * Mathf.Clamp(level, 1, 5);
+            return DualAttributeSplit.Value ? totalAttrDmg / attributeCount : totalAttrDmg;
+        }
+
+        /// <summary>
+        /// Adds each attribute's share to its damage type.
         /// </summary>
         public static void ApplyEnchantDamage(ItemDrop.ItemData item, ref HitData.DamageTypes damage)
         {
-            string attrStr = GetAttributeEnchantString(item);
-            if (string.IsNullOrEmpty(attrStr)) return;
-
-            string[] attributes = attrStr.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
+            string[] attributes = GetEnchantAttributes(item);
             if (attributes.Length == 0) return;
 
-            float totalAttrDmg = BaseAttributeDamage.Value * Mathf.Clamp(GetEnchantLevel(item), 1, 5);
-            float perAttrDmg = DualAttributeSplit.Value ? totalAttrDmg / attributes.Length : totalAttrDmg;
+            float perAttrDmg = GetAttributeDamage(GetEnchantLevel(item), attributes.Length);
             for (int i = 0; i < attributes.Length; i++)
             {
                 switch (attributes[i].Trim())
